@@ -1,0 +1,17 @@
+using Gatitles.Native;
+using Gatitles.Models;
+
+namespace Gatitles.Models
+{
+    /// <summary>
+    /// GoogleFree is value 0, so an unset provider field reads as GoogleFree.
+    /// </summary>
+    public enum TranslationProviderType
+    {
+        GoogleFree,
+        GoogleAlt,
+        MyMemoryFree,
+        DeepLApi,
+        OpenAiCompatible
+    }
+}
