@@ -75,6 +75,65 @@ namespace Gatitles.Core
             return Screen.PrimaryScreen.Bounds;
         }
 
+        /// <summary>
+        /// Copies the screen rectangle into the reused BGRA buffer and compares it with the previous
+        /// frame on the SampleStep grid. The returned BgraBytes is that shared buffer, overwritten
+        /// by the next call.
+        /// </summary>
+        public unsafe CaptureFrameResult CaptureRegion(Rectangle rect, int changeThresholdPct, bool forceReturn)
+        {
+            var result = new CaptureFrameResult { Width = rect.Width, Height = rect.Height };
+            if (!EnsureBuffer(rect.Width, rect.Height)) return result;
+
+            IntPtr hScreen = Gatitles.Native.Win32.GetDC(IntPtr.Zero);
+            if (hScreen == IntPtr.Zero) return result;
+            bool copied;
+            try
+            {
+                copied = Gatitles.Native.Win32.BitBlt(_memDc, 0, 0, rect.Width, rect.Height, hScreen, rect.X, rect.Y,
+                    Win32.SRCCOPY | Win32.CAPTUREBLT);
+            }
+            finally { Gatitles.Native.Win32.ReleaseDC(IntPtr.Zero, hScreen); }
+            if (!copied) return result;
+            Marshal.Copy(_dibBits, _bgraBuffer, 0, _bgraBuffer.Length);
+
+            // Her hücreden bir piksel: parlaklığı ızgaraya yazılır, önceki kareyle karşılaştırılır.
+            // Altyazı renginde (beyaz ya da sarı) olanlar, SoftWhiteYellow filtresinin ölçütüyle sayılır.
+            int width = rect.Width, height = rect.Height;
+            int changed = 0, bright = 0, cell = 0;
+            fixed (byte* px = _bgraBuffer)
+            {
+                for (int y = 0; y < height; y += SampleStep)
+                {
+                    for (int x = 0; x < width; x += SampleStep)
+                    {
+                        int idx = (y * width + x) * 4;
+                        int b = px[idx], g = px[idx + 1], r = px[idx + 2];
+                        int mxV = Math.Max(r, Math.Max(g, b)), mnV = Math.Min(r, Math.Min(g, b));
+                        int lum = (r * 77 + g * 150 + b * 29) >> 8;
+                        if ((mxV - mnV <= 68 && mnV > 135) || (r >= 160 && g >= 135 && b <= 155 && r - b >= 42 && lum > 120)) bright++;
+
+                        byte v = (byte)lum;
+                        _currGrid[cell] = v;
+                        // Small differences are compression or cursor noise, not a new frame.
+                        if (_hasPrevGrid && Math.Abs(v - _prevGrid[cell]) > 24) changed++;
+                        cell++;
+                    }
+                }
+            }
+
+            result.BgraBytes = _bgraBuffer;
+            result.DiffPct = _hasPrevGrid ? changed * 100f / _gridLen : 100f;
+            result.Changed = !_hasPrevGrid || forceReturn || result.DiffPct >= changeThresholdPct;
+            result.BrightPixelRatio = bright / (float)_gridLen;
+            // A handful of sampled cells is enough for a short word such as "Yes".
+            result.HasTextCandidates = bright >= 6;
+
+            var tmp = _prevGrid; _prevGrid = _currGrid; _currGrid = tmp;
+            _hasPrevGrid = true;
+            return result;
+        }
+
         private bool EnsureBuffer(int width, int height)
         {
             if (width <= 0 || height <= 0) return false;
