@@ -5,6 +5,7 @@
  */
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Runtime.InteropServices;
 
 namespace Gatitles.Native
@@ -127,7 +128,17 @@ namespace Gatitles.Native
                 GetWindowThreadProcessId(hwnd, out processId);
                 if (processId == 0) return "";
                 using (var p = Process.GetProcessById((int)processId))
+                {
+                    // Linux'ta Mono başka bir işlemi bağlantının hedef dosyasıyla adlandırır
+                    // (display için "display-im6.q16"); başlatıldığı ad komut satırının ilk sözcüğüdür.
+                    string cmdline = "/proc/" + processId + "/cmdline";
+                    if (processId != (uint)Process.GetCurrentProcess().Id && File.Exists(cmdline))
+                    {
+                        string argv0 = File.ReadAllText(cmdline).Split('\0')[0];
+                        if (argv0.Length > 0) return Path.GetFileName(argv0) + ".exe";
+                    }
                     return p.ProcessName + ".exe";
+                }
             }
             catch
             {
