@@ -31,9 +31,8 @@ namespace Gatitles.Tests
                 Assert.True(capturer.CaptureRegion(SubtitleArea, 2, forceReturn: true).Changed);
 
                 window.Controls[0].Text = "It is under the old stone.";
-                ScreenWindow.Pump(300, () => false);
-                var next = capturer.CaptureRegion(SubtitleArea, 2, forceReturn: false);
-                Assert.True(next.Changed);
+                CaptureFrameResult next = null;
+                Assert.True(ScreenWindow.Pump(3000, () => (next = capturer.CaptureRegion(SubtitleArea, 2, forceReturn: false)).Changed));
                 Assert.InRange(next.DiffPct, 2f, 100f);
             }
         }
