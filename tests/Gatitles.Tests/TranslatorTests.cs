@@ -1,0 +1,157 @@
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Gatitles.Core;
+using Gatitles.Models;
+using Xunit;
+
+namespace Gatitles.Tests
+{
+    public class TranslatorTests : IClassFixture<TranslationServerFixture>
+    {
+        private const string Castle = "Where is the key to the castle?";
+        private const string CastleEs = "Dónde es el clave al castillo?";   // apertium eng-spa
+        private readonly TranslationServerFixture _server;
+
+        public TranslatorTests(TranslationServerFixture server) { _server = server; }
+
+        private AppSettings Spanish(TranslationProviderType provider)
+        {
+            var s = new AppSettings
+            {
+                TargetLanguage = "es",
+                Provider = provider,
+                EnableFallbackProvider = false,
+                EnableCache = false,
+                DeepLApiKey = "test-key",
+                LlmEndpointUrl = _server.Host + "/v1/chat/completions"
+            };
+            return s;
+        }
+
+        private static Task<TranslationResult> Translate(TranslatorService svc, string text, AppSettings s)
+        {
+            return svc.TranslateAsync(text, s, CancellationToken.None, "en-US");
+        }
+
+        [Theory]
+        [InlineData(TranslationProviderType.GoogleFree)]
+        [InlineData(TranslationProviderType.GoogleAlt)]
+        [InlineData(TranslationProviderType.MyMemoryFree)]
+        [InlineData(TranslationProviderType.DeepLApi)]
+        [InlineData(TranslationProviderType.OpenAiCompatible)]
+        public async Task Provider_translates_through_the_stand_in(TranslationProviderType provider)
+        {
+            var r = await Translate(new TranslatorService(), Castle, Spanish(provider));
+            Assert.True(r.Success, r.ErrorMessage);
+            Assert.Equal(CastleEs, r.FullTranslatedText);
+            Assert.Equal(provider.ToString(), r.ProviderUsed);
+        }
+
+        [Theory]
+        [InlineData("GUARD: We must leave now.", true, "GUARD: ")]
+        [InlineData("Old Man: We must leave now.", true, "Old Man: ")]
+        [InlineData("GUARD: We must leave now.", false, "")]
+        [InlineData("At 12: we must leave now.", true, "")]
+        public void Speaker_prefix_is_split_off_when_preserved(string text, bool preserve, string prefix)
+        {
+            var s = Spanish(TranslationProviderType.GoogleFree);
+            s.PreserveSpeakerName = preserve;
+            var r = Translate(new TranslatorService(), text, s).Result;
+            Assert.Equal(prefix, r.SpeakerPrefix);
+            Assert.Equal(prefix + r.TranslatedBody, r.FullTranslatedText);
+            if (prefix.Length > 0) Assert.Equal("Tenemos que dejar ahora.", r.TranslatedBody);
+        }
+
+        [Fact]
+        public async Task Cache_answers_again_from_memory_and_from_the_saved_file()
+        {
+            File.Delete(Path.Combine(AppSettings.GetAppDataDir(), "translation_cache.json"));
+            var s = Spanish(TranslationProviderType.GoogleFree);
+            s.EnableCache = true;
+            var svc = new TranslatorService();
+
+            var first = await Translate(svc, "GUARD: We must leave now.", s);
+            var again = await Translate(svc, "GUARD: We must leave now.", s);
+            Assert.False(first.FromCache);
+            Assert.True(again.FromCache);
+            Assert.Equal("GUARD: Tenemos que dejar ahora.", again.FullTranslatedText);
+
+            svc.SaveDiskCache(false);
+            Assert.Equal(0, new TranslatorService().CacheCount);
+            svc.SaveDiskCache(true);
+            var reloaded = new TranslatorService();
+            Assert.Equal(svc.CacheCount, reloaded.CacheCount);
+            Assert.True((await Translate(reloaded, "GUARD: We must leave now.", s)).FromCache);
+        }
+
+        [Fact]
+        public async Task Fallback_answers_when_the_provider_fails()
+        {
+            var s = Spanish(TranslationProviderType.OpenAiCompatible);
+            s.LlmEndpointUrl = "http://127.0.0.1:" + TranslationServerFixture.FreePort() + "/v1/chat/completions";
+
+            var failed = await Translate(new TranslatorService(), Castle, s);
+            Assert.False(failed.Success);
+            Assert.StartsWith("OpenAiCompatible", failed.ErrorMessage);
+
+            s.EnableFallbackProvider = true;
+            var rescued = await Translate(new TranslatorService(), Castle, s);
+            Assert.True(rescued.Success, rescued.ErrorMessage);
+            Assert.Equal("GoogleFree", rescued.ProviderUsed);
+            Assert.Equal(CastleEs, rescued.TranslatedBody);
+        }
+
+        [Fact]
+        public async Task DeepL_without_key_fails_without_a_request()
+        {
+            var s = Spanish(TranslationProviderType.DeepLApi);
+            s.DeepLApiKey = " ";
+            var r = await Translate(new TranslatorService(), Castle, s);
+            Assert.False(r.Success);
+            Assert.Contains("anahtar", r.ErrorMessage);
+        }
+
+        [Fact]
+        public async Task Untranslated_answer_is_rejected_by_the_quality_check()
+        {
+            var r = await Translate(new TranslatorService(), "Zorblax quintar vesh morgul", Spanish(TranslationProviderType.GoogleFree));
+            Assert.False(r.Success);
+            Assert.True(r.RejectedByQualityCheck);
+            Assert.Contains("çevrilmemiş", r.ErrorMessage);
+            Assert.Equal(15, r.QualityScore);
+        }
+
+        [Theory]
+        [InlineData("Where is the key?", "Где ключ?", "es", 5, "yanlış alfabe")]
+        [InlineData("the guard has the key", "the guard has the key", "es", 15, "çevrilmemiş")]
+        [InlineData("We must leave the city", "Debemos salir ciudad pronto", "tr", 55, "Türkçe görünmüyor")]
+        [InlineData("We must leave the city", "Şehri hemen terk etmeliyiz", "tr", 100, "")]
+        public void Score_rules(string source, string output, string target, int score, string reason)
+        {
+            string why;
+            Assert.Equal(score, TranslationValidator.Score(source, output, target, out why));
+            Assert.Equal(reason, why);
+        }
+
+        [Theory]
+        [InlineData("en", true)]
+        [InlineData("pt-BR", true)]
+        [InlineData("", true)]
+        [InlineData("la", false)]
+        [InlineData("-en", false)]
+        public void Plausible_source_languages(string lang, bool plausible)
+        {
+            Assert.Equal(plausible, TranslationValidator.IsPlausibleSourceLanguage(lang));
+        }
+
+        [Theory]
+        [InlineData("WHERE IS THE KEY? I LOST IT.", "Where is the key? I lost it.")]
+        [InlineData("OK, GO NOW", "OK, GO NOW")]
+        [InlineData("GUARD: Where Is The Key", "GUARD: Where Is The Key")]
+        public void NormalizeAllCaps_recases_shouted_lines(string text, string expected)
+        {
+            Assert.Equal(expected, TranslationValidator.NormalizeAllCaps(text));
+        }
+    }
+}
