@@ -1,6 +1,8 @@
+using System.Drawing;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Gatitles.Core;
 using Gatitles.Models;
 using Xunit;
@@ -46,6 +48,50 @@ namespace Gatitles.Tests
             Assert.True(r.Success, r.ErrorMessage);
             Assert.Equal(CastleEs, r.FullTranslatedText);
             Assert.Equal(provider.ToString(), r.ProviderUsed);
+        }
+
+        [Fact]
+        public void Pipeline_shows_the_Spanish_for_an_English_line_on_screen()
+        {
+            // The "game": white text on black inside the default capture region (bottom centre).
+            var shown = new ManualResetEventSlim();
+            Form game = null;
+            var ui = new Thread(() =>
+            {
+                game = new Form
+                {
+                    FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual,
+                    Bounds = new Rectangle(360, 850, 1200, 90), BackColor = Color.Black, TopMost = true
+                };
+                game.Controls.Add(new Label
+                {
+                    Dock = DockStyle.Fill, Text = Castle, ForeColor = Color.White,
+                    Font = new Font("DejaVu Sans", 30, FontStyle.Bold), TextAlign = ContentAlignment.MiddleCenter
+                });
+                game.Shown += (o, e) => shown.Set();
+                Application.Run(game);
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            Assert.True(shown.Wait(10000));
+
+            var s = Spanish(TranslationProviderType.GoogleFree);
+            SubtitleUpdateEvent update = null;
+            HistoryEntry history = null;
+            var done = new ManualResetEventSlim();
+            using (var pipeline = new SubtitlePipeline(s, new TranslatorService()))
+            {
+                pipeline.SubtitleUpdated += e => { if (e.Visible) update = e; };
+                pipeline.HistoryAdded += h => { history = h; done.Set(); };
+                pipeline.Start();
+                done.Wait(30000);
+            }
+            game.Invoke(new MethodInvoker(game.Close));
+            ui.Join();
+
+            Assert.NotNull(update);
+            Assert.Equal(CastleEs, update.TranslatedBody);
+            Assert.Equal(CastleEs, history.Translated);
         }
 
         [Theory]
