@@ -58,7 +58,6 @@ namespace Gatitles.UI
 
         protected override void OnMouseDown(MouseEventArgs e)
         {
-            if (e.Button == MouseButtons.Right) { DialogResult = DialogResult.Cancel; Close(); return; }
             if (e.Button == MouseButtons.Left)
             {
                 _selecting = true;
@@ -87,6 +86,9 @@ namespace Gatitles.UI
 
         protected override void OnMouseUp(MouseEventArgs e)
         {
+            // Cancels on release: a window closed on the press never sees the release, and Mono then
+            // keeps the right button down for the next selector.
+            if (e.Button == MouseButtons.Right) { DialogResult = DialogResult.Cancel; Close(); return; }
             if (_selecting && e.Button == MouseButtons.Left)
             {
                 _selecting = false;
