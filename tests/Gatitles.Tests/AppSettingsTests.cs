@@ -1,24 +1,21 @@
 using System;
 using System.Drawing;
 using System.IO;
-using System.Reflection;
 using Gatitles.Models;
 using Xunit;
 
 namespace Gatitles.Tests
 {
-    /// <summary>
-    /// Points AppSettings' data folder (settings.json) at a new empty temporary folder, so tests
-    /// never read or write the user's own settings.
-    /// </summary>
     internal static class TestDataDir
     {
-        public static string Use()
+        /// <summary>
+        /// The tests' data folder (the build points XDG_CONFIG_HOME at one of their own), with no
+        /// settings.json left in it by an earlier test.
+        /// </summary>
+        public static string Fresh()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "gatitles-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            typeof(AppSettings).GetField("_cachedDataDir", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, dir);
-            return dir;
+            File.Delete(AppSettings.GetSettingsFilePath());
+            return AppSettings.GetAppDataDir();
         }
     }
 
@@ -160,7 +157,7 @@ namespace Gatitles.Tests
         [Fact]
         public void Load_BrokenOrMissingFileGivesDefaultsAndLeavesTheFile()
         {
-            string dir = TestDataDir.Use();
+            string dir = TestDataDir.Fresh();
             Assert.Equal(110, AppSettings.Load().ScanIntervalMs);
 
             string file = Path.Combine(dir, "settings.json");
@@ -176,7 +173,7 @@ namespace Gatitles.Tests
         [Fact]
         public void Load_KeepsDefaultsForMissingKeysAndSanitizes()
         {
-            string dir = TestDataDir.Use();
+            string dir = TestDataDir.Fresh();
             File.WriteAllText(Path.Combine(dir, "settings.json"), "{\"ScanIntervalMs\":5,\"Profiles\":null,\"TargetLanguage\":\"es\"}");
             var loaded = AppSettings.Load();
 
@@ -189,7 +186,7 @@ namespace Gatitles.Tests
         [Fact]
         public void SaveLoad_RoundTripsValuesAndListsAfterSanitizing()
         {
-            TestDataDir.Use();
+            TestDataDir.Fresh();
             var s = new AppSettings
             {
                 Theme = AppThemeMode.FlatLight,
