@@ -203,22 +203,27 @@ namespace Gatitles.UI
             ApplyTheme();
             UpdateRunState();
 
-            // Tepside başlarken pencere hiç görünmez; tanıtıcı yine de şimdi oluşur ki kısayollar
-            // kaydedilsin ve olaylar UI iş parçacığına aktarılabilsin.
-            _startHidden = startMinimized || _settings.StartMinimizedToTray;
+            // Tanıtıcı şimdi oluşur ki kısayollar pencere gösterilmeden kaydedilsin ve olaylar UI
+            // iş parçacığına aktarılabilsin.
             CreateHandle();
             _pipeline.EmitTelemetry();
             if (_settings.AutoActivateOnLaunch) ToggleActive();
+
+            // Tepside başlarken pencere saydam gösterilip hemen gizlenir. Hiç gösterilmeyen bir ana
+            // pencere Mono'da zamanlayıcıları durdurur (boyanmamış pencere kuyrukta kalır).
+            _startHidden = startMinimized || _settings.StartMinimizedToTray;
+            if (_startHidden) Opacity = 0;
         }
 
-        protected override void SetVisibleCore(bool value)
+        protected override void OnShown(EventArgs e)
         {
+            base.OnShown(e);
             if (_startHidden)
             {
                 _startHidden = false;
-                value = false;
+                Hide();
+                Opacity = 1;
             }
-            base.SetVisibleCore(value);
         }
 
         protected override void OnHandleCreated(EventArgs e)
