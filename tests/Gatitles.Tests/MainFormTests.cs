@@ -75,7 +75,8 @@ namespace Gatitles.Tests
                 region.PerformClick();
                 Assert.False(File.Exists(Path.Combine(dir, "settings.json")));
 
-                Xdo("sleep 1.5 mousemove 200 800 mousedown 1 sleep 0.2 mousemove 500 900 sleep 0.2 mousemove 900 950 sleep 0.2 mouseup 1", wait: false);
+                // The closing right click ends a selector the drag left open: a failure, not a hang.
+                Xdo("sleep 1.5 mousemove 200 800 mousedown 1 sleep 0.2 mousemove 500 900 sleep 0.2 mousemove 900 950 sleep 0.2 mouseup 1 sleep 1 click 3", wait: false);
                 region.PerformClick();
                 var saved = AppSettings.Load();
                 Assert.Equal(CaptureRegionPreset.Custom, saved.RegionPreset);
