@@ -42,7 +42,7 @@ namespace Gatitles.Tests
         [InlineData(TranslationProviderType.MyMemoryFree)]
         [InlineData(TranslationProviderType.DeepLApi)]
         [InlineData(TranslationProviderType.OpenAiCompatible)]
-        public async Task Provider_translates_through_the_stand_in(TranslationProviderType provider)
+        public async Task ProviderTranslatesThroughTheStandIn(TranslationProviderType provider)
         {
             var r = await Translate(new TranslatorService(), Castle, Spanish(provider));
             Assert.True(r.Success, r.ErrorMessage);
@@ -51,7 +51,7 @@ namespace Gatitles.Tests
         }
 
         [Fact]
-        public void Pipeline_shows_the_Spanish_for_an_English_line_on_screen()
+        public void PipelineShowsTheSpanishForAnEnglishLineOnScreen()
         {
             // The "game": white text on black inside the default capture region (bottom centre).
             var shown = new ManualResetEventSlim();
@@ -99,7 +99,7 @@ namespace Gatitles.Tests
         [InlineData("Old Man: We must leave now.", true, "Old Man: ")]
         [InlineData("GUARD: We must leave now.", false, "")]
         [InlineData("At 12: we must leave now.", true, "")]
-        public void Speaker_prefix_is_split_off_when_preserved(string text, bool preserve, string prefix)
+        public void SpeakerPrefixIsSplitOffWhenPreserved(string text, bool preserve, string prefix)
         {
             var s = Spanish(TranslationProviderType.GoogleFree);
             s.PreserveSpeakerName = preserve;
@@ -110,7 +110,7 @@ namespace Gatitles.Tests
         }
 
         [Fact]
-        public async Task Cache_answers_again_from_memory_and_from_the_saved_file()
+        public async Task CacheAnswersAgainFromMemoryAndFromTheSavedFile()
         {
             File.Delete(Path.Combine(AppSettings.GetAppDataDir(), "translation_cache.json"));
             var s = Spanish(TranslationProviderType.GoogleFree);
@@ -132,7 +132,7 @@ namespace Gatitles.Tests
         }
 
         [Fact]
-        public async Task Fallback_answers_when_the_provider_fails()
+        public async Task FallbackAnswersWhenTheProviderFails()
         {
             var s = Spanish(TranslationProviderType.OpenAiCompatible);
             s.LlmEndpointUrl = "http://127.0.0.1:" + TranslationServerFixture.FreePort() + "/v1/chat/completions";
@@ -149,7 +149,7 @@ namespace Gatitles.Tests
         }
 
         [Fact]
-        public async Task DeepL_without_key_fails_without_a_request()
+        public async Task DeepLWithoutKeyFailsWithoutARequest()
         {
             var s = Spanish(TranslationProviderType.DeepLApi);
             s.DeepLApiKey = " ";
@@ -159,7 +159,7 @@ namespace Gatitles.Tests
         }
 
         [Fact]
-        public async Task Untranslated_answer_is_rejected_by_the_quality_check()
+        public async Task UntranslatedAnswerIsRejectedByTheQualityCheck()
         {
             var r = await Translate(new TranslatorService(), "Zorblax quintar vesh morgul", Spanish(TranslationProviderType.GoogleFree));
             Assert.False(r.Success);
@@ -173,7 +173,7 @@ namespace Gatitles.Tests
         [InlineData("the guard has the key", "the guard has the key", "es", 15, "çevrilmemiş")]
         [InlineData("We must leave the city", "Debemos salir ciudad pronto", "tr", 55, "Türkçe görünmüyor")]
         [InlineData("We must leave the city", "Şehri hemen terk etmeliyiz", "tr", 100, "")]
-        public void Score_rules(string source, string output, string target, int score, string reason)
+        public void ScoreRules(string source, string output, string target, int score, string reason)
         {
             string why;
             Assert.Equal(score, TranslationValidator.Score(source, output, target, out why));
@@ -186,7 +186,7 @@ namespace Gatitles.Tests
         [InlineData("", true)]
         [InlineData("la", false)]
         [InlineData("-en", false)]
-        public void Plausible_source_languages(string lang, bool plausible)
+        public void PlausibleSourceLanguages(string lang, bool plausible)
         {
             Assert.Equal(plausible, TranslationValidator.IsPlausibleSourceLanguage(lang));
         }
@@ -195,7 +195,7 @@ namespace Gatitles.Tests
         [InlineData("WHERE IS THE KEY? I LOST IT.", "Where is the key? I lost it.")]
         [InlineData("OK, GO NOW", "OK, GO NOW")]
         [InlineData("GUARD: Where Is The Key", "GUARD: Where Is The Key")]
-        public void NormalizeAllCaps_recases_shouted_lines(string text, string expected)
+        public void NormalizeAllCapsRecasesShoutedLines(string text, string expected)
         {
             Assert.Equal(expected, TranslationValidator.NormalizeAllCaps(text));
         }
