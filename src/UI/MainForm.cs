@@ -52,7 +52,9 @@ namespace Gatitles.UI
 
             _translator = new TranslatorService();
             _pipeline = new SubtitlePipeline(_settings, _translator);
-            _overlay = new SubtitleOverlayForm(_settings);
+            // Katman kendi kopyasını taşır: profil yerleşimi ve sürükleme, kaydedilen ayarlara
+            // yalnızca PositionChanged ile geçer.
+            _overlay = new SubtitleOverlayForm(_settings.Clone());
 
             Text = "gatitles";
             Font = Theme.FontRegular;
@@ -340,7 +342,7 @@ namespace Gatitles.UI
             RegisterHotkeys();
             Theme.SetTheme(_settings.Theme);
             ApplyTheme();
-            _overlay.ApplySettings(_settings);
+            _overlay.ApplySettings(_settings.Clone());
             _grid.Refresh();
 
             // Windows ile başlat: HKCU Run anahtarına --minimized ile exe yolu yazılır ya da silinir.
