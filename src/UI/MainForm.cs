@@ -211,8 +211,8 @@ namespace Gatitles.UI
             _pipeline.EmitTelemetry();
             if (_settings.AutoActivateOnLaunch) ToggleActive();
 
-            // Tepside başlarken pencere saydam gösterilip hemen gizlenir. Hiç gösterilmeyen bir ana
-            // pencere Mono'da zamanlayıcıları durdurur (boyanmamış pencere kuyrukta kalır).
+            // Tepside başlarken pencere saydam gösterilip hemen gizlenir. Mono zamanlayıcıları ancak
+            // ana pencere yüklendikten (ilk gösterimden) sonra çalıştırır.
             _startHidden = startMinimized || _settings.StartMinimizedToTray;
             if (_startHidden) Opacity = 0;
         }
@@ -223,8 +223,9 @@ namespace Gatitles.UI
             if (_startHidden)
             {
                 _startHidden = false;
-                Hide();
-                Opacity = 1;
+                // Gizleme kuyruğa bırakılır: eşleme isteğini henüz işlemeyen bir pencere yöneticisi,
+                // önceden gizlenen pencereyi sonradan yine gösterir.
+                BeginInvoke(new Action(() => { Hide(); Opacity = 1; }));
             }
         }
 
