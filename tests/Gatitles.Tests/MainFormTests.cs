@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Gatitles.Models;
 using Gatitles.Native;
@@ -15,7 +16,7 @@ namespace Gatitles.Tests
     /// The main window as Program creates it, driven through its controls and real X input
     /// (xdotool): hotkeys reach its WndProc as WM_HOTKEY, the region selector gets mouse events.
     /// </summary>
-    public class MainFormTests
+    public class MainFormTests : IClassFixture<TranslationServerFixture>
     {
         private static T Find<T>(Control form, string name) where T : Control
         {
@@ -35,6 +36,13 @@ namespace Gatitles.Tests
             var p = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false });
             if (wait) p.WaitForExit();
             return p;
+        }
+
+        // The X server's view of a window: mapped with all its parents, not only marked visible.
+        private static bool IsViewable(Form form)
+        {
+            var info = Process.Start(new ProcessStartInfo("xwininfo", "-id " + form.Handle) { UseShellExecute = false, RedirectStandardOutput = true });
+            return info.StandardOutput.ReadToEnd().Contains("IsViewable");
         }
 
         private static MainForm Open(bool startMinimized)
@@ -60,6 +68,20 @@ namespace Gatitles.Tests
                 Assert.True(PumpUntil(() => toggle.Text == "Durdur" && status.Text.Contains("Çalışıyor")));
                 Xdo("key F8");
                 Assert.True(PumpUntil(() => toggle.Text == "Başlat" && status.Text.Contains("Durduruldu")));
+            }
+        }
+
+        [Fact]
+        public void AutoActivateOnLaunch_ShowsTheLineAlreadyOnScreenInTheOverlay()
+        {
+            TestDataDir.Fresh();
+            new AppSettings { AutoActivateOnLaunch = true, TargetLanguage = "es" }.Save();
+            // A tray start, so the main window does not cover the capture region.
+            using (new ScreenWindow(new Rectangle(360, 850, 1200, 90), "Where is the key to the castle?"))
+            using (var form = Open(true))
+            {
+                Assert.True(PumpUntil(() => Find<Label>(form, "statusLabel").Text.Contains("Son çeviri: Dónde es el clave al castillo?")));
+                Assert.True(PumpUntil(() => Application.OpenForms.OfType<SubtitleOverlayForm>().Any(IsViewable)));
             }
         }
 
