@@ -361,7 +361,7 @@ namespace Gatitles.Core
             "a","i","o","no","go","ok","oh","ah","hi","me","we","us","he","up","in","on","do","so",
             "be","my","to","is","it","of","or","an","as","at","by","if","am","eh","uh","ya","yo","hm","mm",
             "ow","ve","da","de","bu","şu","ne","su","ya","ja","si","el","la","le","un","et","il","du","en",
-            "es","y","e","und","der"
+            "es","y","e","und","der","mr","dr","st"
         };
 
         public static unsafe float MeasureContrast(byte[] bgra, int width, int height, RectangleF r)
