@@ -120,6 +120,8 @@ namespace Gatitles.Core
             {
                 try { _workerThread.Join(2000); } catch { }
             }
+            // Once the worker has ended nothing waits on the loop token, so its source is released.
+            if (!_workerThread.IsAlive) _loopCts.Dispose();
             _lastDisplayedOriginal = "";
             EmitSubtitleHide();
             var snap = SnapshotSettings();
