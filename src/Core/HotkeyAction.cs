@@ -1,7 +1,3 @@
-using System.Drawing.Drawing2D;
-using System.Windows.Forms;
-using Gatitles.Native;
-
 namespace Gatitles.Core
 {
     /// <summary>

@@ -3,12 +3,6 @@
  * (Tag)" in lists, and a result record with the recognized text, elapsed milliseconds, the
  * language used, the line count and rejection details.
  */
-using System.Drawing.Imaging;
-using Windows.Graphics.Imaging;
-using Windows.Media.Ocr;
-using Windows.Storage.Streams;
-using WinOcrLib = global::Windows.Media.Ocr.OcrEngine;
-
 namespace Gatitles.Core
 {
     public sealed class OcrLanguageOption

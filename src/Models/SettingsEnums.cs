@@ -1,6 +1,3 @@
-using System.Drawing.Drawing2D;
-using Gatitles.Models;
-
 namespace Gatitles.Models
 {
     /// <summary>

@@ -1,6 +1,3 @@
-using Gatitles.Native;
-using Gatitles.Models;
-
 namespace Gatitles.Models
 {
     /// <summary>
