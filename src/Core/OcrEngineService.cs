@@ -419,11 +419,11 @@ namespace Gatitles.Core
         /// </summary>
         private static readonly Regex FpsHudRegex = new Regex(@"^(\d{1,4}\s*(fps|ms|hz|ping|mb|gb|%|°c)|[\d\s:/\.\-\+\[\]\(\)]+)$", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
-        private static readonly Regex CommonGlitch1 = new Regex(@"\bDon[lI]t\b", RegexOptions.Compiled);
-        private static readonly Regex CommonGlitch2 = new Regex(@"\b(We|You|They)[lI]re\b", RegexOptions.Compiled);
-        private static readonly Regex CommonGlitch3 = new Regex(@"\b(I|We|You|They)[lI]ve\b", RegexOptions.Compiled);
-        private static readonly Regex CommonGlitch4 = new Regex(@"\b(I|He|She|We|They)[lI]ll\b", RegexOptions.Compiled);
-        private static readonly Regex CommonGlitch5 = new Regex(@"\b(can|won|isn|aren|wasn|weren|didn|doesn|haven|hasn|couldn|wouldn|shouldn)[lI]t\b", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+        private static readonly Regex DontGlitch = new Regex(@"\bDon[lI]t\b", RegexOptions.Compiled);
+        private static readonly Regex ReGlitch = new Regex(@"\b(We|You|They)[lI]re\b", RegexOptions.Compiled);
+        private static readonly Regex VeGlitch = new Regex(@"\b(I|We|You|They)[lI]ve\b", RegexOptions.Compiled);
+        private static readonly Regex LlGlitch = new Regex(@"\b(I|He|She|We|They)[lI]ll\b", RegexOptions.Compiled);
+        private static readonly Regex NtGlitch = new Regex(@"\b(can|won|isn|aren|wasn|weren|didn|doesn|haven|hasn|couldn|wouldn|shouldn)[lI]t\b", RegexOptions.Compiled | RegexOptions.IgnoreCase);
         private static readonly Regex PipeAsI = new Regex(@"(^|\s)\|(am|was|will|have|had|can|don|didn|need|think|know|want|mean|guess|hope|must|should|would|could|'m|'ve|'ll|'d|\s)", RegexOptions.Compiled);
         private static readonly HashSet<string> ValidShortWords = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
@@ -442,11 +442,11 @@ namespace Gatitles.Core
             s = s.Trim();
             s = MultiSpaceRegex.Replace(s, " ");
 
-            s = CommonGlitch1.Replace(s, "Don't");
-            s = CommonGlitch2.Replace(s, "$1're");
-            s = CommonGlitch3.Replace(s, "$1've");
-            s = CommonGlitch4.Replace(s, "$1'll");
-            s = CommonGlitch5.Replace(s, "$1't");
+            s = DontGlitch.Replace(s, "Don't");
+            s = ReGlitch.Replace(s, "$1're");
+            s = VeGlitch.Replace(s, "$1've");
+            s = LlGlitch.Replace(s, "$1'll");
+            s = NtGlitch.Replace(s, "$1't");
             s = PipeAsI.Replace(s, "$1I$2");
 
             s = s.Trim(new[] { ' ', '_', '~', '|', '^', '`', '·', '•' });

@@ -101,11 +101,11 @@ namespace Gatitles.Core
                 // confusable digits and all-caps words go through CorrectWord; other
                 // capitalised words (names) are skipped.
                 bool first = (i == 0) || EndsSentence(tokens[i - 1]);
-                bool protect = first || core.Length <= 1 ||
-                               !char.IsUpper(core[0]) ||
-                               HasConfusableNonLetter(core) ||
-                               IsAllCaps(core);
-                if (!protect) continue;
+                bool shouldCorrect = first || core.Length <= 1 ||
+                                     !char.IsUpper(core[0]) ||
+                                     HasConfusableNonLetter(core) ||
+                                     IsAllCaps(core);
+                if (!shouldCorrect) continue;
                 var corrected = CorrectWord(core);
                 if (string.Equals(corrected, core, StringComparison.Ordinal)) continue;
                 tokens[i] = tok.Substring(0, s) + corrected + tok.Substring(e);

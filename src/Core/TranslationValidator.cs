@@ -98,16 +98,16 @@ namespace Gatitles.Core
             // and the result is rejected.
             if (tgtCyr && cyrillic * 2 < letters) { reason = "yanlış alfabe"; return 10; }
 
-            string[] out0 = SplitWords(output);
+            string[] outWords = SplitWords(output);
             string[] src = SplitWords(source);
-            if (out0.Length == 0) { reason = "boş çeviri"; return 0; }
+            if (outWords.Length == 0) { reason = "boş çeviri"; return 0; }
 
             // 1) Source words copied into the output — untranslated.
             var srcSet = new HashSet<string>(src, StringComparer.OrdinalIgnoreCase);
             int copied = 0, checkedWords = 0;
-            for (int i = 0; i < out0.Length; i++)
+            for (int i = 0; i < outWords.Length; i++)
             {
-                string w = out0[i];
+                string w = outWords[i];
                 // Words under three letters are not judged, so short function words cannot count
                 // as copies.
                 if (w.Length < 3) continue;
@@ -136,7 +136,7 @@ namespace Gatitles.Core
             if (tgt == "tr")
             {
                 int foreignShaped = 0;
-                foreach (string w in out0)
+                foreach (string w in outWords)
                 {
                     // Words that appear in the source, such as names with accents, are not
                     // counted.
@@ -144,7 +144,7 @@ namespace Gatitles.Core
                 }
                 if (foreignShaped > 0)
                 {
-                    float ratio = (float)foreignShaped / out0.Length;
+                    float ratio = (float)foreignShaped / outWords.Length;
                     // One foreign-shaped word in four rejects the output. Fewer such words cost 25
                     // points each.
                     if (ratio >= 0.25f) { reason = "başka dilde kelimeler"; return 20; }
@@ -154,28 +154,28 @@ namespace Gatitles.Core
                 }
 
                 // Two-word lines are too short to judge for Turkish signals.
-                if (out0.Length >= 3)
+                if (outWords.Length >= 3)
                 {
                     int turkishSignals = 0;
-                    foreach (string w in out0)
+                    foreach (string w in outWords)
                     {
                         if (ContainsAny(w, TurkishAlphabetExtras) || TurkishFrequentWords.Contains(w) || HasTurkishSuffix(w)) turkishSignals++;
                     }
                     // With 8 words and 1 signal, 4 < 8, so the output loses 15 points.
                     if (turkishSignals == 0) { score -= 45; if (reason.Length == 0) reason = "Türkçe görünmüyor"; }
-                    else if (turkishSignals * 4 < out0.Length) score -= 15;
+                    else if (turkishSignals * 4 < outWords.Length) score -= 15;
                 }
 
                 int otherLang = 0;
-                for (int i = 0; i < out0.Length; i++)
+                for (int i = 0; i < outWords.Length; i++)
                 {
-                    if (OtherLanguageWords.Contains(out0[i]) && !IsLikelyName(out0[i], source)) otherLang++;
+                    if (OtherLanguageWords.Contains(outWords[i]) && !IsLikelyName(outWords[i], source)) otherLang++;
                 }
                 if (otherLang > 0)
                 {
                     // A single stray word only costs points. Two or more that make up a quarter of
                     // the words reject the output.
-                    if (otherLang >= 2 && otherLang * 4 >= out0.Length) { reason = "başka dilde kelimeler"; return 20; }
+                    if (otherLang >= 2 && otherLang * 4 >= outWords.Length) { reason = "başka dilde kelimeler"; return 20; }
                     score -= 22 * otherLang;
                     if (reason.Length == 0) reason = "yabancı kelime";
                 }

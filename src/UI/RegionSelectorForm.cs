@@ -124,13 +124,13 @@ namespace Gatitles.UI
                 using (var fillBrush = new SolidBrush(Color.FromArgb(55, 255, 255, 255))) g.FillRectangle(fillBrush, _currentRect);
                 using (var borderPen = new Pen(Color.FromArgb(245, 245, 245), 2f)) g.DrawRectangle(borderPen, _currentRect);
 
-                int pS = 6;
+                int handleSize = 6;
                 using (var dotBrush = new SolidBrush(Color.FromArgb(245, 245, 245)))
                 {
-                    g.FillRectangle(dotBrush, _currentRect.Left - pS / 2, _currentRect.Top - pS / 2, pS, pS);
-                    g.FillRectangle(dotBrush, _currentRect.Right - pS / 2, _currentRect.Top - pS / 2, pS, pS);
-                    g.FillRectangle(dotBrush, _currentRect.Left - pS / 2, _currentRect.Bottom - pS / 2, pS, pS);
-                    g.FillRectangle(dotBrush, _currentRect.Right - pS / 2, _currentRect.Bottom - pS / 2, pS, pS);
+                    g.FillRectangle(dotBrush, _currentRect.Left - handleSize / 2, _currentRect.Top - handleSize / 2, handleSize, handleSize);
+                    g.FillRectangle(dotBrush, _currentRect.Right - handleSize / 2, _currentRect.Top - handleSize / 2, handleSize, handleSize);
+                    g.FillRectangle(dotBrush, _currentRect.Left - handleSize / 2, _currentRect.Bottom - handleSize / 2, handleSize, handleSize);
+                    g.FillRectangle(dotBrush, _currentRect.Right - handleSize / 2, _currentRect.Bottom - handleSize / 2, handleSize, handleSize);
                 }
 
                 // Yüzdesel Piksel Boyutu (%x%)
