@@ -53,7 +53,7 @@ namespace Gatitles.Core
             // Keys keeps the key code in the low 16 bits and the modifiers above them. For
             // example, Ctrl+Shift+F8 yields mods MOD_NOREPEAT|MOD_CONTROL|MOD_SHIFT and vk 0x77,
             // while a modifier-only value leaves vk at 0 and is skipped.
-            uint vk = (uint)(int)keyData & 0xFFFF;
+            uint vk = (uint)keyData & 0xFFFF;
             if (vk == 0) return;
 
             int id = (int)action;

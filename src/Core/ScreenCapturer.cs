@@ -23,10 +23,10 @@ namespace Gatitles.Core
     // buffer'lar yalnızca boyut değiştiğinde yeniden ayrılır.
     public sealed class ScreenCapturer : IDisposable
     {
-        private nint _memDc = IntPtr.Zero;
-        private nint _dibBitmap = IntPtr.Zero;
-        private nint _oldBitmap = IntPtr.Zero;
-        private nint _dibBits = IntPtr.Zero;
+        private IntPtr _memDc = IntPtr.Zero;
+        private IntPtr _dibBitmap = IntPtr.Zero;
+        private IntPtr _oldBitmap = IntPtr.Zero;
+        private IntPtr _dibBits = IntPtr.Zero;
         /// <summary>
         /// EnsureBuffer compares against these to decide on reuse. ReleaseGdi zeroes them, so the
         /// next call always reallocates.
@@ -61,7 +61,7 @@ namespace Gatitles.Core
             // Indeks geçersiz: ön plandaki pencerenin monitörüne düş, yoksa PrimaryScreen.
             try
             {
-                IntPtr fg = Gatitles.Native.Win32.GetForegroundWindow();
+                IntPtr fg = Win32.GetForegroundWindow();
                 if (fg != IntPtr.Zero)
                 {
                     var fs = Screen.FromHandle(fg);
@@ -84,15 +84,15 @@ namespace Gatitles.Core
             var result = new CaptureFrameResult { Width = rect.Width, Height = rect.Height };
             if (!EnsureBuffer(rect.Width, rect.Height)) return result;
 
-            IntPtr hScreen = Gatitles.Native.Win32.GetDC(IntPtr.Zero);
+            IntPtr hScreen = Win32.GetDC(IntPtr.Zero);
             if (hScreen == IntPtr.Zero) return result;
             bool copied;
             try
             {
-                copied = Gatitles.Native.Win32.BitBlt(_memDc, 0, 0, rect.Width, rect.Height, hScreen, rect.X, rect.Y,
+                copied = Win32.BitBlt(_memDc, 0, 0, rect.Width, rect.Height, hScreen, rect.X, rect.Y,
                     Win32.SRCCOPY | Win32.CAPTUREBLT);
             }
-            finally { Gatitles.Native.Win32.ReleaseDC(IntPtr.Zero, hScreen); }
+            finally { Win32.ReleaseDC(IntPtr.Zero, hScreen); }
             if (!copied) return result;
             Marshal.Copy(_dibBits, _bgraBuffer, 0, _bgraBuffer.Length);
 
@@ -141,11 +141,11 @@ namespace Gatitles.Core
             ReleaseGdi();
             // The screen DC only serves as a template for the memory DC. The finally block
             // releases it on every path.
-            IntPtr hScreen = Gatitles.Native.Win32.GetDC(IntPtr.Zero);
+            IntPtr hScreen = Win32.GetDC(IntPtr.Zero);
             if (hScreen == IntPtr.Zero) return false;
             try
             {
-                _memDc = Gatitles.Native.Win32.CreateCompatibleDC(hScreen);
+                _memDc = Win32.CreateCompatibleDC(hScreen);
                 if (_memDc == IntPtr.Zero) return false;
                 var bmi = new Win32.BITMAPINFO();
                 bmi.bmiHeader.biSize = (uint)Marshal.SizeOf(typeof(Win32.BITMAPINFOHEADER));
@@ -157,11 +157,11 @@ namespace Gatitles.Core
                 // is exactly width*4.
                 bmi.bmiHeader.biBitCount = 32;
                 bmi.bmiHeader.biCompression = 0u; // BI_RGB
-                _dibBitmap = Gatitles.Native.Win32.CreateDIBSection(_memDc, ref bmi, 0u, out IntPtr bits, IntPtr.Zero, 0);
+                _dibBitmap = Win32.CreateDIBSection(_memDc, ref bmi, 0u, out IntPtr bits, IntPtr.Zero, 0);
                 // A half-built state is torn down, so a later call starts from scratch.
                 if (_dibBitmap == IntPtr.Zero || bits == IntPtr.Zero) { ReleaseGdi(); return false; }
                 // The old bitmap is kept so it can be selected back before the DIB is deleted.
-                _oldBitmap = Gatitles.Native.Win32.SelectObject(_memDc, _dibBitmap);
+                _oldBitmap = Win32.SelectObject(_memDc, _dibBitmap);
                 _dibBits = bits;
                 _allocWidth = width;
                 _allocHeight = height;
@@ -170,7 +170,6 @@ namespace Gatitles.Core
                 // 1920×1080 needs 8,294,400 bytes.
                 if (_bgraBuffer == null || _bgraBuffer.Length != byteLen) _bgraBuffer = new byte[byteLen];
                 // Initialize the grid change-detection buffers for the new size.
-                const int SampleStep = 3;
                 // This is ceiling division, so partial edge cells still get a slot. For example,
                 // 1920×1080 gives 640×360 = 230,400 cells.
                 int gw = (width + SampleStep - 1) / SampleStep, gh = (height + SampleStep - 1) / SampleStep;
@@ -180,16 +179,16 @@ namespace Gatitles.Core
                 _prevGrid = new byte[_gridLen]; _currGrid = new byte[_gridLen]; _hasPrevGrid = false;
                 return true;
             }
-            finally { Gatitles.Native.Win32.ReleaseDC(IntPtr.Zero, hScreen); }
+            finally { Win32.ReleaseDC(IntPtr.Zero, hScreen); }
         }
 
         private void ReleaseGdi()
         {
             // The old bitmap must be selected back before the DIB can be deleted, so this step
             // comes first.
-            if (_memDc != IntPtr.Zero && _oldBitmap != IntPtr.Zero) { Gatitles.Native.Win32.SelectObject(_memDc, _oldBitmap); _oldBitmap = IntPtr.Zero; }
-            if (_dibBitmap != IntPtr.Zero) { Gatitles.Native.Win32.DeleteObject(_dibBitmap); _dibBitmap = IntPtr.Zero; }
-            if (_memDc != IntPtr.Zero) { Gatitles.Native.Win32.DeleteDC(_memDc); _memDc = IntPtr.Zero; }
+            if (_memDc != IntPtr.Zero && _oldBitmap != IntPtr.Zero) { Win32.SelectObject(_memDc, _oldBitmap); _oldBitmap = IntPtr.Zero; }
+            if (_dibBitmap != IntPtr.Zero) { Win32.DeleteObject(_dibBitmap); _dibBitmap = IntPtr.Zero; }
+            if (_memDc != IntPtr.Zero) { Win32.DeleteDC(_memDc); _memDc = IntPtr.Zero; }
             // The pixel pointer belongs to the DIB memory that was just freed.
             _dibBits = IntPtr.Zero;
             _allocWidth = 0; _allocHeight = 0;

@@ -545,8 +545,7 @@ namespace Gatitles.Core
                     // Change detection restarts because the capture region may now be different.
                     _capturer.ResetChangeState();
 
-                    var handler = ProfileAutoApplied;
-                    handler?.Invoke(profile);
+                    ProfileAutoApplied?.Invoke(profile);
                     EmitTelemetry();
                     return;
                 }
@@ -560,9 +559,8 @@ namespace Gatitles.Core
 
         private void EmitSubtitleHide()
         {
-            var handler = SubtitleUpdated;
             // A hide event carries only Visible = false. Every other field keeps its default.
-            handler?.Invoke(new SubtitleUpdateEvent { Visible = false });
+            SubtitleUpdated?.Invoke(new SubtitleUpdateEvent { Visible = false });
         }
 
         public void EmitTelemetry()
