@@ -41,8 +41,8 @@ namespace Gatitles.Tests
         // The X server's view of a window: mapped with all its parents, not only marked visible.
         private static bool IsViewable(Form form)
         {
-            var info = Process.Start(new ProcessStartInfo("xwininfo", "-id " + form.Handle) { UseShellExecute = false, RedirectStandardOutput = true });
-            return info.StandardOutput.ReadToEnd().Contains("IsViewable");
+            using (var info = Process.Start(new ProcessStartInfo("xwininfo", "-id " + form.Handle) { UseShellExecute = false, RedirectStandardOutput = true }))
+                return info.StandardOutput.ReadToEnd().Contains("IsViewable");
         }
 
         private static MainForm Open(bool startMinimized)
